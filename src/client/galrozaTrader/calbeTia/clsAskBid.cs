@@ -1,0 +1,8 @@
+namespace calbeTia
+{
+	public class ClsAskBid
+	{
+		public decimal price;
+		public decimal quantity;
+	}
+}
