@@ -15,6 +15,8 @@ namespace calbeTia
 			_broker = broker;
 			_account = account;
 			_agent = agent;
+			workSymbols = account.workSymbols;
+			tradeHash = new ClsTradeHash();
 		}
 		public bool isLogin { get; protected set; }
 		public CmBroker _broker;

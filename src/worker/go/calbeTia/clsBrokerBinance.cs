@@ -338,6 +338,8 @@ namespace calbeTia
 			jorder.orderStatus = order.orderStatus.ToString();
 			jorder.avgPrice = order.avgPrice;
 			jorder.lifeTime = og_lastNetTime;
+			if (State.order?.orderId == jorder.orderId)
+				State.order = jorder;
 
 			// find corresponding run... order
 			long roId = CmUtil.DecodeId(jorder.orderId, CmPrefix.RUN_ORDER);
@@ -504,7 +506,7 @@ namespace calbeTia
 					ArrList.Add(og_point);
 					if (ArrList.Count > 86400)
 					{
-						trace($"DELETE TRUNK500 (over num. 24 hour rec. {ArrList.Count})");
+						Trace($"DELETE TRUNK500 (over num. 24 hour rec. {ArrList.Count})");
 						trimArray(500);
 					}
 				}
