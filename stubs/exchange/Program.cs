@@ -51,7 +51,8 @@ async Task Push(Func<string, bool> toStream, JsonObject ev)
 	}
 	sendLock.Release();
 }
-// the order's update to the user-data streams, shortly after its reply; a fill also to the account and aggregate-trade streams
+// the order's update to the user-data streams shortly after its reply, with the account's for a fill or cancel;
+// a fill also to the aggregate-trade stream
 async Task Report(Order o)
 {
 	await Task.Delay(100);
@@ -59,13 +60,14 @@ async Task Report(Order o)
 	await Push(listenKeys.ContainsKey, new JsonObject { ["e"] = "ORDER_TRADE_UPDATE", ["E"] = t, ["T"] = t, ["o"] = new JsonObject {
 		["s"] = o.Symbol, ["c"] = o.ClientId, ["S"] = o.Side, ["o"] = o.Type, ["q"] = o.Qty, ["p"] = o.Price, ["ap"] = o.AvgPrice,
 		["X"] = o.Status, ["i"] = o.Id } });
-	if (o.Status != "FILLED")
+	if (o.Status == "NEW")
 		return;
 	await Push(listenKeys.ContainsKey, new JsonObject { ["e"] = "ACCOUNT_UPDATE", ["E"] = t, ["T"] = t, ["a"] = new JsonObject {
 		["m"] = "ORDER", ["B"] = new JsonArray(new JsonObject { ["a"] = "USDT", ["wb"] = wallet }),
-		["P"] = new JsonArray(new JsonObject { ["s"] = o.Symbol, ["pa"] = positions[o.Symbol] }) } });
-	await Push(s => s == $"{o.Symbol.ToLower()}@aggTrade", new JsonObject { ["e"] = "aggTrade", ["E"] = t, ["s"] = o.Symbol,
-		["a"] = o.Id, ["p"] = o.AvgPrice, ["q"] = o.Qty, ["T"] = t, ["m"] = o.Side == "SELL" });
+		["P"] = new JsonArray(new JsonObject { ["s"] = o.Symbol, ["pa"] = positions.GetValueOrDefault(o.Symbol) }) } });
+	if (o.Status == "FILLED")
+		await Push(s => s == $"{o.Symbol.ToLower()}@aggTrade", new JsonObject { ["e"] = "aggTrade", ["E"] = t, ["s"] = o.Symbol,
+			["a"] = o.Id, ["p"] = o.AvgPrice, ["q"] = o.Qty, ["T"] = t, ["m"] = o.Side == "SELL" });
 }
 
 app.MapPost("/fapi/v1/listenKey", () =>
