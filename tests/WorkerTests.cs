@@ -39,6 +39,10 @@ namespace calbeTia
 		[Fact]
 		public async Task LogsInToBinance ()
 		{
+			account.apiKey = "";	// no listen key: no log-in
+			await agent.DoLogin(account);
+			Assert.False(agent.IsLogin);
+			account.apiKey = "stand-in-key";
 			await agent.DoLogin(account);
 			Assert.True(agent.IsLogin);
 		}
@@ -132,7 +136,7 @@ namespace calbeTia
 			await Market("ETHUSDT", 1);
 			await Task.Delay(500);
 			await agent.DoSaveTradeRecord("trades.json");
-			Assert.Matches("\"ETHUSDT\":[1-9]", File.ReadAllText("trades.json"));
+			Assert.True((long) JObject.Parse(File.ReadAllText("trades.json"))["ETHUSDT"] > 0);
 		}
 
 		[Fact]
@@ -144,6 +148,12 @@ namespace calbeTia
 				orderQty = 2, qtyPyramidCount = 2, side = CmOrderSide.Sell, opener = false };
 			JOrder jo = await broker.DoLimitOrder(ro);
 			Assert.Equal(1000m, jo.avgPrice);	// closing a sell buys at the ask
+			ro.ePrice.A[0] = 0.5m;	// rests until cancelled
+			Task<JOrder> resting = broker.DoLimitOrder(ro);
+			await Task.Delay(500);
+			string id = (string) JObject.Parse(File.ReadLines("binance-orderUpdated.log").Last())["orderId"];
+			await broker.DoCancelOrder("BTCUSDT", id);
+			Assert.Equal("CANCELED", (await resting.WaitAsync(TimeSpan.FromSeconds(5))).orderStatus);
 			ro.ePrice.Sym = "BTC/EUR";
 			Assert.Null(await broker.DoLimitOrder(ro));
 		}

@@ -49,9 +49,10 @@ namespace Binance.API.Csharp.Client
 			return Send(HttpMethod.Post, $"/fapi/v1/leverage?symbol={symbol}&leverage={leverage}");
 		}
 		public async Task<OrderResponse> CreateOrder (string symbol, OrderSide side, FuturesOrderType type,
-			TimeInForce timeInForce, decimal quantity, decimal price)
+			TimeInForce timeInForce, decimal quantity, decimal price, string newClientOrderId = null)
 		{
 			string param = type == FuturesOrderType.LIMIT ? $"&timeInForce={timeInForce}&price={price}" : "";
+			param += newClientOrderId == null ? "" : $"&newClientOrderId={newClientOrderId}";
 			return (await Send(HttpMethod.Post, $"/fapi/v1/order?symbol={symbol}&side={side}&type={type}&quantity={quantity}{param}"))
 				.ToObject<OrderResponse>();
 		}

@@ -70,8 +70,10 @@ async Task Report(Order o)
 			["a"] = o.Id, ["p"] = o.AvgPrice, ["q"] = o.Qty, ["T"] = t, ["m"] = o.Side == "SELL" });
 }
 
-app.MapPost("/fapi/v1/listenKey", () =>
+app.MapPost("/fapi/v1/listenKey", (HttpRequest r) =>
 {
+	if (string.IsNullOrEmpty(r.Headers["X-MBX-APIKEY"]))
+		return Refuse(-2015, "Invalid API-key, IP, or permissions for action.");
 	string key = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
 	listenKeys[key] = true;
 	return Results.Json(new { listenKey = key });

@@ -60,7 +60,7 @@ namespace calbeTia
 		{
 			TextWriter tw = new StreamWriter(fileName);
 
-			tw.Write('[');
+			tw.Write('{');
 			bool bAdded = false;
 			foreach(string sid in _broker.tradeHash.tradeRecord.Keys)
 			{
@@ -68,7 +68,7 @@ namespace calbeTia
 				tw.Write($"{(bAdded ? ',' : ' ')}\"{sid}\":{rec.i}");
 				bAdded = true;
 			}
-			tw.Write(']');
+			tw.Write('}');
 
 			tw.Close();
 		}

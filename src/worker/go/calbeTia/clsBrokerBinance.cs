@@ -84,6 +84,8 @@ namespace calbeTia
 				_listenKey = jtok.Value<string>();
 				break;
 			}
+			if (_listenKey == null)
+				return false;
 
 			gLog.Verbose("\tGot valid listen-key.");
 			var ret = await apiSetBalanceUpdated((msg)=>{
@@ -150,6 +152,9 @@ namespace calbeTia
 
 			OrderUpdatedShot updatedShot = new OrderUpdatedShot(msg);
 			orderUpdatedHistory.PushMessage(updatedShot);
+			if (State.order?.orderId == updatedShot.orderId)
+				State.order = new JOrder { orderId = updatedShot.orderId, orderStatus = updatedShot.orderStatus.ToString(),
+					avgPrice = updatedShot.avgPrice, lifeTime = og_lastNetTime };
 
 			if (updatedShot.orderStatus == EmCryptoOrderStatus.FILLED ||
 					updatedShot.orderStatus == EmCryptoOrderStatus.PARTIALLY_FILLED)
@@ -204,19 +209,19 @@ namespace calbeTia
 			State.counter = 0;
 
 			OrderResponse resp;
+			State.order = new JOrder();
+			State.order.orderId = Guid.NewGuid().ToString("N");	// known before its updates arrive
 			try
 			{
 				gLog.Verbose($"cliApi CreateOrder (market {volume})");
 				resp = await g.client.FuturesClient.CreateOrder(
 					symbol, isLong ? OrderSide.BUY : OrderSide.SELL,
 					FuturesOrderType.MARKET, timeInForce:TimeInForce.GTC,
-					quantity:volume, price:(isLong ? 0.001M : 0.01M)
+					quantity:volume, price:(isLong ? 0.001M : 0.01M),
+					newClientOrderId:State.order.orderId
 				);
-				if (resp != null)
-				{
-					State.order = new JOrder();
-					State.order.orderId = resp.ClientOrderId;
-				}
+				if (resp == null)
+					return null;
 			}
 			catch (HttpRequestException ex)
 			{
@@ -224,7 +229,7 @@ namespace calbeTia
 				return null;
 			}
 
-			while (State.order.orderStatus != "FILLED")
+			while (State.order.orderStatus is null or "NEW" or "PARTIALLY_FILLED")
 			{
 				await Task.Delay(1);
 				++State.counter;
@@ -273,19 +278,19 @@ namespace calbeTia
 			State.counter = 0;
 
 			OrderResponse resp;
+			State.order = new JOrder();
+			State.order.orderId = Guid.NewGuid().ToString("N");
 
 			try
 			{
 				resp = await g.client.FuturesClient.CreateOrder(
 					symbol, isLong ? OrderSide.BUY : OrderSide.SELL,
 					FuturesOrderType.LIMIT, timeInForce:TimeInForce.GTC,
-					quantity:volume, price:offPrice
+					quantity:volume, price:offPrice,
+					newClientOrderId:State.order.orderId
 				);
-				if (resp != null)
-				{
-					State.order = new JOrder();
-					State.order.orderId = resp.ClientOrderId;
-				}
+				if (resp == null)
+					return null;
 			}
 			catch (HttpRequestException ex)
 			{
@@ -293,7 +298,7 @@ namespace calbeTia
 				return null;
 			}
 
-			while (State.order.orderStatus != "FILLED")
+			while (State.order.orderStatus is null or "NEW" or "PARTIALLY_FILLED")
 			{
 				await Task.Delay(1);
 				++State.counter;
@@ -338,8 +343,6 @@ namespace calbeTia
 			jorder.orderStatus = order.orderStatus.ToString();
 			jorder.avgPrice = order.avgPrice;
 			jorder.lifeTime = og_lastNetTime;
-			if (State.order?.orderId == jorder.orderId)
-				State.order = jorder;
 
 			// find corresponding run... order
 			long roId = CmUtil.DecodeId(jorder.orderId, CmPrefix.RUN_ORDER);
@@ -533,14 +536,20 @@ namespace calbeTia
 		private async void tm_ListenKey_Proc(object o)
 		{
 			msgReset();
+			try
+			{
+				await apiKeepListenKey(_listenKey);
 
-			await apiKeepListenKey(_listenKey);
+				ArrList = new ArrayList();
+				arrTimeInit();
+				msgToArray();
 
-			ArrList = new ArrayList();
-			arrTimeInit();
-			msgToArray();
-
-			await apiOpenInterest(State.symbol);
+				await apiOpenInterest(State.symbol);
+			}
+			catch (Exception ex)
+			{
+				gLog.Verbose($"ERROR ({ex.GetType().Name}):{ex.Message}");
+			}
 
 			tmListenKey.Change(
 					GetNextListenKeyAlive() - DateTime.Now, Timeout.InfiniteTimeSpan);
