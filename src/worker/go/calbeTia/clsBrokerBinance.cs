@@ -42,7 +42,7 @@ namespace calbeTia
 		{
 			var jmsg = JObject.Parse(msg);
 			long time = (long) jmsg["serverTime"];
-			DateTime serverTime = new DateTime(1970, 1, 1, 0, 0, 0, 0, System.DateTimeKind.Utc).AddSeconds(time / 1000.0);
+			DateTime serverTime = DateTime.UnixEpoch.AddSeconds(time / 1000.0);
 			TimeSpan diff = serverTime - DateTime.UtcNow;
 			og_lastNetTime = diff.TotalSeconds;
 			Console.Write($"array append time delta: {og_lastNetTime}... ");
@@ -192,7 +192,7 @@ namespace calbeTia
 			JToken jtok = jo["updateTime"];
 			long ut = jtok.Value<long>();
 
-			DateTime dtd = new DateTime(1970, 1, 1, 0, 0, 0, 0, System.DateTimeKind.Utc).AddSeconds(ut / 1000.0) ;
+			DateTime dtd = DateTime.UnixEpoch.AddSeconds(ut / 1000.0) ;
 			return dtd;
 		}
 		public async Task apiSetLeverage(string symbol, int leverage)
@@ -610,7 +610,7 @@ namespace calbeTia
 			}
 		}
 
-		protected long og_Timestamp => (long) ((DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds);
+		protected long og_Timestamp => (long) ((DateTime.UtcNow - DateTime.UnixEpoch).TotalMilliseconds);
 		protected string og_Time => DateTime.UtcNow.ToString();
 		protected double og_lastNetTime = 0;
 
