@@ -49,8 +49,7 @@ namespace calbeTia
 		}
 		public async Task<JOrder> DoMarketOrder (ClsOrder order)
 		{
-			var resp = await _broker.DoMarketOrder(order);
-			return resp;
+			return await _broker.DoMarketOrder(order);
 		}
 		public async Task SubmitRunOrder (ClsRunOrder ro)
 		{

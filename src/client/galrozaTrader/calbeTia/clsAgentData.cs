@@ -22,7 +22,7 @@ namespace calbeTia
 			string[] fileIds = er.GetFileIds();
 			if (fileIds.Length != 0)
 			{
-				CmGStor gs = new CmGStor(rootPath, $"files.json");
+				CmGStor gs = new CmGStor(rootPath, "files.json");
 				JInfoResp rs = await gs.Do();
 				fileItems = rs.items;
 			}

@@ -80,19 +80,18 @@ namespace calbeTia
 				}
 				string body = await resp.Content.ReadAsStringAsync();
 				JObject jo = JObject.Parse(body);
-				JToken jtok = jo["listenKey"];
-				_listenKey = jtok.Value<string>();
+				_listenKey = jo["listenKey"].Value<string>();
 				break;
 			}
 			if (_listenKey == null)
 				return false;
 
 			gLog.Verbose("\tGot valid listen-key.");
-			var ret = await apiSetBalanceUpdated((msg)=>{
+			await apiSetBalanceUpdated((msg)=>{
 					_ = _ecBalanceUpdated.Cast(EmAccountEventType.BalanceUpdated, msg);
 			});
 
-			ret = await g.client.WebSocketApi.UserDataWebSocketClient.SubscribeOnOrderUpdated(
+			await g.client.WebSocketApi.UserDataWebSocketClient.SubscribeOnOrderUpdated(
 				_account.apiKey,
 				_listenKey,
 				msg => OnSubscribeOnOrderUpdated(msg)
@@ -113,8 +112,8 @@ namespace calbeTia
 				Console.WriteLine($"前部小遊庫存, {sym}: {amt}");
 			}
 
-			ret = await apiPositionMode_Set(false);
-			ret = await apiMarginType_Set(State.symbol, false);
+			await apiPositionMode_Set(false);
+			await apiMarginType_Set(State.symbol, false);
 
 			msgReset();
 			tmListenKey = new System.Threading.Timer( tm_ListenKey_Proc, null,
@@ -169,13 +168,10 @@ namespace calbeTia
 			long timestamp = og_Timestamp;
 
 			string param = $"recvWindow={recvWindow}&timestamp={timestamp}";
-			string cr0 = msgAddSign(param);
-
-			var resp = await _cliApi.GetAsync(urlApi+"/fapi/v2/account?"+cr0);
+			var resp = await _cliApi.GetAsync(urlApi+"/fapi/v2/account?"+msgAddSign(param));
 
 			string body = await resp.Content.ReadAsStringAsync();
-			JAccountInfo info = JsonConvert.DeserializeObject<JAccountInfo>(body);
-			return info;
+			return JsonConvert.DeserializeObject<JAccountInfo>(body);
 		}
 		public async Task<DateTime> apiServerTime()
 		{
@@ -183,17 +179,13 @@ namespace calbeTia
 			long timestamp = og_Timestamp;
 
 			string param = $"recvWindow={recvWindow}&timestamp={timestamp}";
-			string cr0 = msgAddSign(param);
-
-			var resp = await _cliApi.GetAsync(urlApi+"/fapi/v2/account?"+cr0);
+			var resp = await _cliApi.GetAsync(urlApi+"/fapi/v2/account?"+msgAddSign(param));
 
 			string body = await resp.Content.ReadAsStringAsync();
 			JObject jo = JObject.Parse(body);
-			JToken jtok = jo["updateTime"];
-			long ut = jtok.Value<long>();
+			long ut = jo["updateTime"].Value<long>();
 
-			DateTime dtd = DateTime.UnixEpoch.AddSeconds(ut / 1000.0) ;
-			return dtd;
+			return DateTime.UnixEpoch.AddSeconds(ut / 1000.0);
 		}
 		public async Task apiSetLeverage(string symbol, int leverage)
 		{
@@ -314,8 +306,7 @@ namespace calbeTia
 			string ty = resp.ToString();
 			Debug.WriteLine($"CancelOrder resp: {ty}");
 
-			var order = new JOrder();
-			return order;
+			return new JOrder();
 		}
 
 		public override async Task SubmitRunOrder(ClsRunOrder ro)
@@ -603,9 +594,8 @@ namespace calbeTia
 				else
 					tw = File.CreateText(path);
 
-				int c = -10;
 				tw.Write($"{og_Timestamp};");
-				tw.WriteLine($"{oi} {arry_oi[Math.Max(0, arry_oi.Length + c)..].Aggregate((x,y)=>(x-y))}");
+				tw.WriteLine($"{oi} {arry_oi[Math.Max(0, arry_oi.Length - 10)..].Aggregate((x,y)=>(x-y))}");
 				tw.Close();
 			}
 		}
